@@ -10,6 +10,7 @@ class OneXSetup : Form {
  ProgressBar progress = new ProgressBar();
  Button install = new Button();
  string stage;
+ static string Setting(string name, string value) { return Environment.GetEnvironmentVariable(name) ?? value; }
  [STAThread] static void Main() { Application.EnableVisualStyles(); Application.Run(new OneXSetup()); }
  OneXSetup() {
   Text = "Install OneX"; Width = 520; Height = 240; StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
@@ -40,7 +41,7 @@ class OneXSetup : Form {
   foreach (string d in Directory.GetDirectories(src)) CopyTree(d, Path.Combine(dst, Path.GetFileName(d)));
  }
  static void Shortcut(string file, string exe, string working) {
-  Type t = Type.GetTypeFromProgID("WScript.Shell"); object shell = Activator.CreateInstance(t);
+  object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); Type t = shell.GetType();
   object link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { file });
   Type lt = link.GetType();
   lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { exe });
@@ -61,11 +62,11 @@ class OneXSetup : Form {
    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
    status.Text = "Downloading verified Electron runtime…";
    string zip = Path.Combine(stage, "electron.zip");
-   await Download("https://github.com/electron/electron/releases/download/v45.4.1/electron-v45.4.1-win32-x64.zip", zip, "SHA256", "2ba6223afa9121f42831fefe92c434334907540165294fc56697449d12e7cfe9");
+   await Download(Setting("ONEX_ELECTRON_URL", "https://github.com/electron/electron/releases/download/v45.4.1/electron-v45.4.1-win32-x64.zip"), zip, "SHA256", Setting("ONEX_ELECTRON_SHA256", "2ba6223afa9121f42831fefe92c434334907540165294fc56697449d12e7cfe9"));
    string runtime = Path.Combine(stage, "app"); await Task.Run(() => System.IO.Compression.ZipFile.ExtractToDirectory(zip, runtime));
    status.Text = "Downloading verified Codex agent engine…";
    string tgz = Path.Combine(stage, "codex.tgz");
-   await Download("https://registry.npmjs.org/@openai/codex/-/codex-0.170.0-win32-x64.tgz", tgz, "SHA512", "eNlCGvSTKMegqo1R0PPfAf0jOQp8OGfWH8WX2UyTtRN6E/YOecJnz4n1X9lIb02O8Zda/Lv6/WST7+8mufTVSw==");
+   await Download(Setting("ONEX_CODEX_URL", "https://registry.npmjs.org/@openai/codex/-/codex-0.170.0-win32-x64.tgz"), tgz, "SHA512", Setting("ONEX_CODEX_SHA512", "eNlCGvSTKMegqo1R0PPfAf0jOQp8OGfWH8WX2UyTtRN6E/YOecJnz4n1X9lIb02O8Zda/Lv6/WST7+8mufTVSw=="));
    string unpack = Path.Combine(stage, "codex"); Directory.CreateDirectory(unpack);
    // Any nonzero exit code from the system tar aborts the install.
    await Task.Run(() => { var p = new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "tar.exe"), "-xzf \"" + tgz + "\" -C \"" + unpack + "\"") { UseShellExecute = false, CreateNoWindow = true }; using (var x = System.Diagnostics.Process.Start(p)) { x.WaitForExit(); if (x.ExitCode != 0) throw new Exception("Could not extract the Codex engine."); } });
