@@ -18,9 +18,10 @@ public class OneXSetupTests {
  static readonly string Root = Path.Combine(Path.GetTempPath(), "OneXSetup.Tests-" + Guid.NewGuid().ToString("N")), Target = Root + "/data/Programs/OneX";
  static readonly string Electron = Root + "/e/electron.exe", Zip = Root + "/electron.zip", Codex = Tar("codex", "bin/codex.exe"), NoAgent = Tar("noagent", "README");
  static string Tar(string name, string file) {
-  Directory.CreateDirectory(Root + "/" + name + "/package/vendor/x86_64-pc-windows-msvc/bin"); File.WriteAllText(Root + "/" + name + "/package/vendor/x86_64-pc-windows-msvc/" + file, name);
-  Process.Start("tar", "-czf " + Root + "/" + name + ".tgz -C " + Root + "/" + name + " package").WaitForExit();
-  return Root + "/" + name + ".tgz";
+  string dir = Root + "/" + name, f = dir + "/package/vendor/x86_64-pc-windows-msvc/" + file;
+  Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllText(f, name);
+  Process.Start("tar", "-czf " + dir + ".tgz -C " + dir + " package").WaitForExit();
+  return dir + ".tgz";
  }
  static OneXSetupTests() {
   Directory.CreateDirectory(Root + "/desktop"); Directory.CreateDirectory(Root + "/config"); Directory.CreateDirectory(Root + "/e");
