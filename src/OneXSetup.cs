@@ -91,5 +91,7 @@ class OneXSetup : Form {
    var launch = new System.Diagnostics.ProcessStartInfo(exe) { WorkingDirectory = target, UseShellExecute = true}; System.Diagnostics.Process.Start(launch);
    install.Text = "Close"; install.Enabled = true; install.Tag = "done";
   } catch (Exception ex) { status.Text = "Installation could not finish: " + ex.Message; install.Text = "Retry"; install.Enabled = true; }
+  // The downloads and unpacked runtimes are removed after every run; one still held open stays in the temp folder.
+  finally { try { Directory.Delete(stage, true); } catch { } }
  }
 }
