@@ -22,10 +22,9 @@ class OneXSetup : Form {
   Controls.AddRange(new Control[] { status, progress, install });
  }
  async Task Download(string url, string file, string algorithm, string expected) {
-  WebClient c = null; DownloadProgressChangedEventHandler h = null;
-  // The value is clamped to 0–100 because the ProgressBar throws outside its range.
-  try { c = new WebClient(); h = (s, e) => progress.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage)); c.DownloadProgressChanged += h; await c.DownloadFileTaskAsync(new Uri(url), file); }
-  finally { if (c != null) c.Dispose(); }
+  using (var c = new WebClient()) {
+   // The value is clamped to 0–100 because the ProgressBar throws outside its range.
+   c.DownloadProgressChanged += (s, e) => progress.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage)); await c.DownloadFileTaskAsync(new Uri(url), file); }
   using (var hash = HashAlgorithm.Create(algorithm))
   using (var s = File.OpenRead(file)) {
    byte[] b = hash.ComputeHash(s);
