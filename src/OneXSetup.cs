@@ -40,8 +40,8 @@ class OneXSetup : Form {
   foreach (string d in Directory.GetDirectories(src)) CopyTree(d, Path.Combine(dst, Path.GetFileName(d)));
  }
  static void Shortcut(string file, string exe, string working) {
-  object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); Type t = shell.GetType();
-  object link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { file });
+  object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
+  object link = shell.GetType().InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { file });
   Type lt = link.GetType();
   lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { exe });
   lt.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { working });
